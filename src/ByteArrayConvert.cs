@@ -1,0 +1,10 @@
+namespace MiscLib
+{
+    public static class ByteArrayConvert
+    {
+        public static string ByteArrayToHexString(byte[] Bytes)
+        {
+            return Encoding.HexEncoding.ToString(Bytes);
+        }
+    }
+}
