@@ -41,17 +41,13 @@ namespace ModbusLib
         public event ModBUS2_WriteRegisters_Handler eventFncWrite;
 
 
-        /// <summary>
-        /// These fields are static, so every instance shares one connection and one receive buffer.
-        /// The most recently constructed instance sets the connection.
-        /// </summary>
-        private static SConn _Connection;
+        private SConn _Connection;
 
         /// <summary>
         /// The 256-byte buffer matches the range of the byte-sized InPos.
         /// </summary>
-        private static byte[] InBuff = new byte[256];
-        static private byte InPos = 0x00;
+        private byte[] InBuff = new byte[256];
+        private byte InPos = 0x00;
 
 
         byte SndAddr;
@@ -247,7 +243,8 @@ namespace ModbusLib
                                     break;
                                 case 0x10:// Fnc10
                                 case 0x42:// Fnc42
-                                    OnFncWrite((MBfunction)InBuff[1], SndRegStart, SndRegCount);
+                                    // A write reply reports the start and count, high byte first.
+                                    OnFncWrite((MBfunction)InBuff[1], (ushort)(InBuff[2] * 256 + InBuff[3]), (ushort)(InBuff[4] * 256 + InBuff[5]));
                                     break;
                                 default:
                                     break;
@@ -391,9 +388,17 @@ namespace ModbusLib
                     sb.Append("\n");
                     ModBUS2_Message(MB2_MessageLevel.Progress, sb.ToString(), System.Drawing.Color.Blue);
 
-                    // Unlike the other send methods, this call has no IsOpen check and no catch,
-                    // so write exceptions pass to the caller.
-                    _Connection.WriteBuffer(Buffer, 0, Buffer.Count());
+                    if (_Connection.IsOpen)
+                    {
+                        try
+                        {
+                            _Connection.WriteBuffer(Buffer, 0, Buffer.Count());
+                        }
+                        catch (Exception ex)
+                        {
+                            ModBUS2_Message(MB2_MessageLevel.Error, ex.Message, System.Drawing.Color.Blue);
+                        }
+                    }
                     break;
                 default:
                     // Only the two write functions are accepted; anything else throws before a

@@ -228,5 +228,39 @@ namespace ModbusLib.Tests
             Thread.Sleep(200);
             Assert.Equal(0, FarEnd.BytesToRead);
         }
+
+        [Fact]
+        public void TwoMastersEachTalkOnTheirOwnLine()
+        {
+            SocatPair Line1 = NewLine();
+            SocatPair Line2 = NewLine();
+            NewDevice(Line1.A).Registers[0] = 1;
+            NewDevice(Line2.A).Registers[0] = 2;
+            ModBUS_Master Master1 = NewMaster(Line1.B);
+            ModBUS_Master Master2 = NewMaster(Line2.B);
+            Assert.False(Master1.RegisterRead(1, MBfunction.ReadHoldingRegister, 0, 1));
+            Assert.Equal(new byte[] { 0x00, 0x01 }, Master1.ReadedData);
+            Assert.False(Master2.RegisterRead(1, MBfunction.ReadHoldingRegister, 0, 1));
+            Assert.Equal(new byte[] { 0x00, 0x02 }, Master2.ReadedData);
+        }
+
+        [Fact]
+        public async Task WriteReplyWithAnotherCountFails()
+        {
+            SocatPair Line = NewLine();
+            SerialPort FarEnd = NewFarEnd(Line.A);
+            ModBUS_Master Master = NewMaster(Line.B);
+            Task<bool> Write = Task.Run(() => Master.RegisterWrite(1, MBfunction.WriteMultipleRegister, 0, 2, new byte[] { 0x00, 0x01, 0x00, 0x02 }));
+            ReadBytes(FarEnd, 13);
+            WriteWithCrc(FarEnd, new byte[] { 0x01, 0x10, 0x00, 0x00, 0x00, 0x01 }, 0);
+            Assert.True(await Write);
+        }
+
+        [Fact]
+        public void RegisterWriteOnAClosedPortFails()
+        {
+            ModBUS_Master Master = NewMaster(null);
+            Assert.True(Master.RegisterWrite(1, MBfunction.WriteMultipleRegister, 0, 1, new byte[] { 0x00, 0x01 }));
+        }
     }
 }
