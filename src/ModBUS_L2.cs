@@ -249,6 +249,8 @@ namespace ModbusLib
                                 default:
                                     break;
                             }
+                            // The frame is consumed; the next byte starts a new one.
+                            InPos = 0;
                         }
                         else
                         {
@@ -329,11 +331,14 @@ namespace ModbusLib
             ModBUS2_Message(MB2_MessageLevel.Progress, sb.ToString(), System.Drawing.Color.Blue);
 
 
+            // True only when the frame was written.
+            bool Sent = false;
             if (_Connection.IsOpen)
             {
                 try
                 {
                     _Connection.WriteBuffer(Buffer, 0, Buffer.Count());
+                    Sent = true;
                 }
                 catch (Exception ex)
                 {
@@ -344,7 +349,7 @@ namespace ModbusLib
             // Reception restarts from an empty buffer after each request, so a reply is always
             // assembled from byte 0.
             InPos = 0;
-            return true;
+            return Sent;
         }
 
         //==========================================

@@ -39,7 +39,7 @@ namespace ModbusLib
 
         public ModBUS_L2 MBL2 = null;
 
-        private bool RunEnabled = true;
+        private volatile bool RunEnabled = true;
         public MBM_MessageLevel MessageLevel = MBM_MessageLevel.Info;
 
 
@@ -50,9 +50,9 @@ namespace ModbusLib
         public int BurstDelay { get; set; }
         DateTime Read_DT;
 
-        private bool Read_Need = false;
-        private bool Read_Begin = false;
-        private bool Read_Error = false;
+        private volatile bool Read_Need = false;
+        private volatile bool Read_Begin = false;
+        private volatile bool Read_Error = false;
 
         private MBfunction Read_Fnc = MBfunction.ReadHoldingRegister;
         private byte Read_Addr = 0;
@@ -63,16 +63,16 @@ namespace ModbusLib
         public long Write_Timeout { get; set; }
         DateTime Write_DT;
 
-        private bool Write_Begin = false;
+        private volatile bool Write_Begin = false;
 
         private MBfunction Write_Fnc = MBfunction.WriteMultipleRegister;
         private byte Write_Addr = 0;
         private ushort Write_RegStart = 0;
         private ushort Write_RegCount = 1;
         private ushort Write_RegCountOK = 0;
-        private bool Write_Need = false;
+        private volatile bool Write_Need = false;
         private byte[] Write_Data = null;
-        private bool Write_Error = false;
+        private volatile bool Write_Error = false;
 
         /// <summary>
         /// The reply handlers are attached before the thread starts and reception is hooked, so no
