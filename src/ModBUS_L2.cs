@@ -313,7 +313,7 @@ namespace ModbusLib
             Buffer[4] = (byte)(RegCount / 256);
             Buffer[5] = (byte)(RegCount % 256);
 
-            crc = (UInt16)CRC16.ComputeCrc(Buffer, 6);
+            crc = CRC16.ComputeCrc(Buffer, 6);
             // The CRC is stored low byte first, unlike the register fields.
             Buffer[6] = (byte)(crc % 256);
             Buffer[7] = (byte)(crc / 256);
@@ -377,7 +377,7 @@ namespace ModbusLib
                     BytesData.CopyTo(Buffer, 7);
                     // The CRC covers the header and the data, but not the two CRC bytes
                     // themselves.
-                    crc = (UInt16)CRC16.ComputeCrc(Buffer, (byte)(7 + BytesData.Count()));
+                    crc = CRC16.ComputeCrc(Buffer, (byte)(7 + BytesData.Count()));
                     Buffer[7 + (byte)BytesData.Count()] = (byte)(crc % 256);
                     Buffer[8 + (byte)BytesData.Count()] = (byte)(crc / 256);
                     //------------------------------------------------------------------

@@ -112,9 +112,7 @@ namespace ModbusLib
         {
             string ss = string.Format("MBM Port Opening {0} @{1},{2}{3}{4}", PortName, PortBaudrate, PortDataBits, PortParity.ToString().Substring(0, 1), PortStopBits);
             ModBUS_Message(MBM_MessageLevel.Info, ss, Color.Black);
-            bool res = SC.Open(PortName, PortBaudrate, PortDataBits, PortParity, PortStopBits);
-
-            return res;
+            return SC.Open(PortName, PortBaudrate, PortDataBits, PortParity, PortStopBits);
         }
         public bool IsOpen
         {
