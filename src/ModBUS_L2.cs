@@ -105,10 +105,9 @@ namespace ModbusLib
 
                 if (InPos > 2)// Информация об ожидаемой длине
                 {
-                    byte func = InBuff[1];
-                    switch (func)
+                    switch ((MBfunction)InBuff[1])
                     {
-                        case 0x03:
+                        case MBfunction.ReadHoldingRegister:
                             sb.AppendFormat("   InPos={0} NeedBytes={1}\n", InPos, len);
                             break;
                     }
@@ -138,19 +137,19 @@ namespace ModbusLib
         private int PacketLenComp(byte[] Buffer)
         {
             int res;
-            switch (Buffer[1])
+            switch ((MBfunction)Buffer[1])
             {
-                case 0x03:
+                case MBfunction.ReadHoldingRegister:
                     res = 3 + Buffer[2] + 2;// MBfnc03 Addr(1B)+Function(1B)+Length(1B)+Data(NB)+CRC(2B)
                     break;
-                case 0x41:
+                case MBfunction.ReadUser41Register:
                     res = 3 + Buffer[2] + 2;// MBfnc41 Addr(1B)+Function(1B)+Length(1B)+Data(NB)+CRC(2B)
                     break;
-                case 0x10:
+                case MBfunction.WriteMultipleRegister:
                     res = 8;// MBfnc10 Addr(1B)+Function(1B)+Start(2B)+Registers(2B)+CRC(2B) 
                     break;
-                case 0x42:
-                    res = 8;// MBfunckci42 Addr(1B)+Function(1B)+Start(2B)+Registers(2B)+CRC(2B) 
+                case MBfunction.WriteUser42Register:
+                    res = 8;// MBfnc42 Addr(1B)+Function(1B)+Start(2B)+Registers(2B)+CRC(2B) 
                     break;
                 default:
                     res = 0;
@@ -229,10 +228,10 @@ namespace ModbusLib
                         if (crc == 0)
                         {
                             ModBUS2_Message(MB2_MessageLevel.Progress, sb.ToString(), System.Drawing.Color.Green);
-                            switch (InBuff[1])// Function
+                            switch ((MBfunction)InBuff[1])
                             {
-                                case 0x03:// Fnc03
-                                case 0x41:// Fnc41
+                                case MBfunction.ReadHoldingRegister:
+                                case MBfunction.ReadUser41Register:
                                     // The data part of the reply is copied out, so handlers do not
                                     // hold a reference to the shared buffer.
                                     byte[] Data = new byte[InBuff[2]];
@@ -241,8 +240,8 @@ namespace ModbusLib
                                     // request sent, not values read from the reply.
                                     OnFncRead((MBfunction)InBuff[1], SndRegStart, SndRegCount, Data);
                                     break;
-                                case 0x10:// Fnc10
-                                case 0x42:// Fnc42
+                                case MBfunction.WriteMultipleRegister:
+                                case MBfunction.WriteUser42Register:
                                     // A write reply reports the start and count, high byte first.
                                     OnFncWrite((MBfunction)InBuff[1], (ushort)(InBuff[2] * 256 + InBuff[3]), (ushort)(InBuff[4] * 256 + InBuff[5]));
                                     break;
